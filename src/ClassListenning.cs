@@ -1284,7 +1284,7 @@ namespace TormeZa
                 {
                     sw = new StreamWriter(TormeZa_Properties + "TormeZa.txt", true, System.Text.ASCIIEncoding.ASCII);
                     sw.WriteLine("Port(TCP):" + PORT_Number);
-                    sw.WriteLine("OmitClientAddress:");
+                    sw.WriteLine("SaveLog:" + SaveLog);
                     sw.WriteLine("KeepAliveInterval(Seconds):" + KeepAliveInterval);
                     sw.Close();
                     SaveServiceLog("Create settings file: " + TormeZa_Properties + "TormeZa.txt", true);
