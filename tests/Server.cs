@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -42,6 +43,15 @@ namespace TormeZa.Tests
             new Thread(() => Program.Main(new string[0])) { IsBackground = true }.Start();
             WaitFor(port);
             return port;
+        }
+
+        // Runs the program in its own process, with this temp folder.
+        public static Process RunProgram(string folder)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", typeof(Program).Assembly.Location);
+            start.Environment["TMPDIR"] = folder;
+            start.RedirectStandardOutput = true;
+            return Process.Start(start);
         }
 
         // Sends OAD until the server on this port answers, for at most 20 seconds.
