@@ -27,7 +27,7 @@ namespace TormeZa
         static HaspStatus status;
         static HaspFeature feature = HaspFeature.Default;
         static string scope = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><haspscope>    <license_manager hostname=\"localhost\" /></haspscope>";
-        static byte[] data1 = null;
+        static byte[] haspData = null;
         static string MemoReadBuffer = "";
         static string vendorCode = "YOUR_VENDOR_CODE";
 
@@ -137,16 +137,16 @@ namespace TormeZa
             if (bytesRead == 0 || message.Length == 0)
                 return;
             
-            string analize=  AnaliseCommand(message, ClentAddress);
+            string response=  AnaliseCommand(message, ClentAddress);
 
-            byte[] buffer2 = new byte[analize.Length];
+            byte[] responseBytes = new byte[response.Length];
             ASCIIEncoding encoder2 = new System.Text.ASCIIEncoding();
-            buffer2 = encoder2.GetBytes(analize);
+            responseBytes = encoder2.GetBytes(response);
 
 
             try
             {
-                client.Send(buffer2);
+                client.Send(responseBytes);
             }
             catch 
             {
@@ -447,7 +447,7 @@ namespace TormeZa
                     }
                 #endregion
 
-                #region 2 - register extra session
+                #region 2 - decrement client's records
 
                 case "OA2":
                     {
@@ -652,14 +652,14 @@ namespace TormeZa
                         SaveServiceLog("OA8 Concatenation:" + Content);
 
 
-                        string[] cc = Content.Split(' ');
+                        string[] values = Content.Split(' ');
 
-                        byte[] ResultMemo = new byte[cc.Length];
+                        byte[] ResultMemo = new byte[values.Length];
 
-                        for (int t = 0; t < cc.Length; t++)
-                            ResultMemo[t] = (byte)byte.Parse(cc[t]);
+                        for (int t = 0; t < values.Length; t++)
+                            ResultMemo[t] = (byte)byte.Parse(values[t]);
 
-                        SaveServiceLog("OA8 Dim length:" + cc.Length);
+                        SaveServiceLog("OA8 Dim length:" + values.Length);
                         if (SetHASP_MEMO(ResultMemo) == false)
                         {
                             resmessage = haspLastError + "/";
@@ -695,7 +695,7 @@ namespace TormeZa
         private static bool SetHASP_MEMO(byte[] ResultMemo)
         {
             string MEMO="";
-            int LastLOS = 0;
+            int LastLimitOfStations = 0;
 
             SaveServiceLog("OA8 - Start writing.");
 
@@ -710,9 +710,9 @@ namespace TormeZa
                 }
                 else
                 {
-                    LastLOS = GetLimitOfStations(MEMO);
+                    LastLimitOfStations = GetLimitOfStations(MEMO);
                 }
-                SaveServiceLog("OA8 - Get GetHASP_MEMO. TEMPStations=" + LastLOS);
+                SaveServiceLog("OA8 - Get GetHASP_MEMO. TEMPStations=" + LastLimitOfStations);
             }
             else
             {
@@ -780,7 +780,7 @@ namespace TormeZa
             MEMO = GetHASP_MEMO();
             int ActualLimitOfStations = GetLimitOfStations(MEMO);
 
-            if (LastLOS > ActualLimitOfStations)
+            if (LastLimitOfStations > ActualLimitOfStations)
             {
                 RemoveAllUsers();
             }
@@ -1116,8 +1116,8 @@ namespace TormeZa
                          "</admin>",
                         ref resultxml);
 
-            string F = "<name>Run-time Package</name><version>";
-            int Loc = resultxml.IndexOf(F);
+            string versionTag = "<name>Run-time Package</name><version>";
+            int Loc = resultxml.IndexOf(versionTag);
             if (Loc != -1)
             {
                 int Loc2 = resultxml.IndexOf("</version>", Loc);
@@ -1163,7 +1163,7 @@ namespace TormeZa
         private static string GetHASP_MEMO()
         {
             haspLastError = "";
-            data1 = new byte[16];
+            haspData = new byte[16];
             HaspFile file;
             try
             {
@@ -1186,9 +1186,9 @@ namespace TormeZa
             {
                 MemoReadBuffer = "";
                 
-                    file.Read(data1, 0, 16);
+                    file.Read(haspData, 0, 16);
 
-                    status = hasp.Decrypt(data1);
+                    status = hasp.Decrypt(haspData);
                     if (status != HaspStatus.StatusOk)
                     {
                         haspLastError = "103. Decrypt. " + status;
@@ -1196,7 +1196,7 @@ namespace TormeZa
                     }
 
                 
-                MemoReadBuffer = System.Text.Encoding.ASCII.GetString(data1);
+                MemoReadBuffer = System.Text.Encoding.ASCII.GetString(haspData);
                 return MemoReadBuffer;
 
 
@@ -1212,7 +1212,7 @@ namespace TormeZa
         private static string GetHASPID()
         {
                 string HASPID = "";
-                string feature = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><haspscope/>";
+                string infoScope = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><haspscope/>";
                 string format =
                     "<?xml version=\"1.0\" encoding=\"UTF-8\" ?>" +
                     "<haspformat root=\"hasp_info\">" +
@@ -1226,7 +1226,7 @@ namespace TormeZa
                     "</haspformat>";
 
                 string info = null;
-                status = Hasp.GetInfo(feature, format, vendorCode, ref info);
+                status = Hasp.GetInfo(infoScope, format, vendorCode, ref info);
 
                 if (status != HaspStatus.StatusOk)
                 {
@@ -1248,10 +1248,10 @@ namespace TormeZa
             string bytesStr = "";
             HaspFile file = hasp.GetFile(HaspFileId.ReadWrite);
 
-            data1 = System.Text.Encoding.ASCII.GetBytes(ResultMemo);
+            haspData = System.Text.Encoding.ASCII.GetBytes(ResultMemo);
 
 
-            status = hasp.Encrypt(data1);
+            status = hasp.Encrypt(haspData);
 
             if (status != HaspStatus.StatusOk)
             {
@@ -1259,9 +1259,9 @@ namespace TormeZa
                 return "";
             }
 
-            for (int i = 0; i < data1.Length; i++)
+            for (int i = 0; i < haspData.Length; i++)
             {
-                bytesStr = bytesStr + " " + data1[i];
+                bytesStr = bytesStr + " " + haspData[i];
             }
             return bytesStr;
 
