@@ -44,7 +44,6 @@ namespace TormeZa
         static System.Timers.Timer aTimer = null;
         static DateTime NowTime;
         static DateTime ClientTime;
-        static double Secons;
         static NetworkStream clientNetStream = null;
         static StreamWriter sw;
         #endregion
@@ -139,9 +138,7 @@ namespace TormeZa
             
             string response=  AnaliseCommand(message, ClentAddress);
 
-            byte[] responseBytes = new byte[response.Length];
-            ASCIIEncoding encoder2 = new System.Text.ASCIIEncoding();
-            responseBytes = encoder2.GetBytes(response);
+            byte[] responseBytes = encoder.GetBytes(response);
 
 
             try
@@ -238,7 +235,7 @@ namespace TormeZa
                         {
                             ClientTime = GetDateTimeValue((DateTime)MyIPs.Rows[i][3]);
                             DIFF = (NowTime - ClientTime).TotalSeconds;
-                            if (DIFF > (double)KeepAliveInterval)
+                            if (DIFF > KeepAliveInterval)
                             {
                                 MyIPs.Rows[i][4] = true;
                                 SaveServiceLog("Check keepalive. Remove client [" + GetStringValue(MyIPs.Rows[i][0].ToString()) + "]", false, false, true);
@@ -318,7 +315,7 @@ namespace TormeZa
 
             int Loc = ClentAddress.IndexOf(":");
             if (Loc > 0)
-                ClentAddress = ClentAddress.Substring(0, ClentAddress.IndexOf(":"));
+                ClentAddress = ClentAddress.Substring(0, Loc);
 
             if (command == "OA0" || command == "OA1" || command == "OA5" || command == "OA2")
             {
@@ -475,9 +472,8 @@ namespace TormeZa
                                     {
                                         DateTime ClientTime = GetDateTimeValue((DateTime)MyIPs.Rows[i][3]);
                                         DIFF = (NowTime - ClientTime).TotalSeconds;
-                                        Secons = DIFF;
 
-                                        resmessage = resmessage + GetStringValue(MyIPs.Rows[i][0].ToString()) + ";" + GetIntValue(MyIPs.Rows[i][1].ToString()) + ";;" + Secons + "/";
+                                        resmessage = resmessage + GetStringValue(MyIPs.Rows[i][0].ToString()) + ";" + GetIntValue(MyIPs.Rows[i][1].ToString()) + ";;" + DIFF + "/";
                                     }
                                     catch(Exception E)
                                     {
@@ -657,7 +653,7 @@ namespace TormeZa
                         byte[] ResultMemo = new byte[values.Length];
 
                         for (int t = 0; t < values.Length; t++)
-                            ResultMemo[t] = (byte)byte.Parse(values[t]);
+                            ResultMemo[t] = byte.Parse(values[t]);
 
                         SaveServiceLog("OA8 Dim length:" + values.Length);
                         if (SetHASP_MEMO(ResultMemo) == false)
@@ -1246,8 +1242,6 @@ namespace TormeZa
         private static string EncryptData(string ResultMemo)
         {
             string bytesStr = "";
-            HaspFile file = hasp.GetFile(HaspFileId.ReadWrite);
-
             haspData = System.Text.Encoding.ASCII.GetBytes(ResultMemo);
 
 
