@@ -122,7 +122,7 @@ namespace TormeZa
             int bytesRead = 0;
             try
             {
-                bytesRead = clientNetStream.Read(message, 0, 4096);
+                bytesRead = clientNetStream.Read(message, 0, message.Length);
             }
             catch(Exception E)
             {
@@ -751,7 +751,7 @@ namespace TormeZa
             
             byte[] bytes = new byte[16];
 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < bytes.Length; i++)
             {
                 bytes[i] = ResultMemo[i];
             }
@@ -1117,7 +1117,7 @@ namespace TormeZa
             if (Loc != -1)
             {
                 int Loc2 = resultxml.IndexOf("</version>", Loc);
-                    verdetected = resultxml.Substring(Loc + 38, Loc2 - (Loc + 38));
+                    verdetected = resultxml.Substring(Loc + versionTag.Length, Loc2 - (Loc + versionTag.Length));
                 }
 
 
@@ -1182,7 +1182,7 @@ namespace TormeZa
             {
                 MemoReadBuffer = "";
                 
-                    file.Read(haspData, 0, 16);
+                    file.Read(haspData, 0, haspData.Length);
 
                     status = hasp.Decrypt(haspData);
                     if (status != HaspStatus.StatusOk)
