@@ -268,7 +268,7 @@ namespace TormeZa
             //				 returns	0/ for no HASP 
             //							1/ for operation complite 
             //							197/ for limit license station 
-            //							198/ for error of hasp			(2.3.2.t)
+            //							198/ for error of hasp
             //							199/ for more usage 
             //							200/ for operation bad complite 
 
